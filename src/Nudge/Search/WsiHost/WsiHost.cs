@@ -45,8 +45,8 @@ internal sealed class OleDbBackend : IWsiBackend
     /// <inheritdoc />
     public List<WsiRow> Query(string term, int maxRows, CancellationToken ct)
     {
-        // Content lane results are appended after name lane results, so the list can hold up to
-        // twice maxRows.
+        // Content lane results are appended after name lane results, and the list is cut to
+        // maxRows at the end, so name rows come first.
         string escaped = term.Replace("'", "''", StringComparison.Ordinal);
         // The same quoting rules as the name predicate, applied to the whole term at once for the
         // exclusion clause in the content lane.
@@ -90,7 +90,7 @@ internal sealed class OleDbBackend : IWsiBackend
             throw;
         }
 
-        return rows;
+        return rows.Count <= maxRows ? rows : rows[..maxRows];
     }
 
     private static void Run(
